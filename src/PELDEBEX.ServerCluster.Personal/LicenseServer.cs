@@ -4,6 +4,7 @@ using Spring.Context.Support;
 using PELDEBEX.ServerCluster.License;
 using PELDEBEX.ServerCluster.Server;
 using PELDEBEX.Utils.Common;
+using Constants = PELDEBEX.ServerCluster.Server.Constants;
 
 namespace PELDEBEX.ServerCluster.Personal
 {

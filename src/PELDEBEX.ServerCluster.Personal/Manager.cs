@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using IndexMaintenance;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,6 +16,9 @@ using PELDEBEX.ServerCluster.Sync.QuickBooks;
 using PELDEBEX.ServerCluster.Sync.WordPress;
 using PELDEBEX.Utils.Common;
 using PELDEBEX.Utils.Web;
+using PELDEBEX.ServerCluster.Context;
+using PELDEBEX.ServerCluster.Server.Config;
+using PELDEBEX.Utils.DependencyInjection;
 
 namespace PELDEBEX.ServerCluster.Personal
 {
@@ -75,7 +79,7 @@ namespace PELDEBEX.ServerCluster.Personal
                 using (var file = new StreamWriter(ExitFlagFile))
                 {
                     var width = DateTime.Now;
-                    file.WriteLine("System is exited $date $time", width.ToLongDateString(), width.ToLongTimeString());
+                    file.WriteLine("System is exited {0} {1}", width.ToLongDateString(), width.ToLongTimeString());
                 }
             }
             catch (Exception ex)
@@ -234,6 +238,63 @@ namespace PELDEBEX.ServerCluster.Personal
                 throw;
             }
             Logger.LogDebug("SaveActivationCode - done");
+        }
+
+        public void Start()
+        {
+            CleanExitFlag();
+            InitializeHttpClientFactory();
+            UpdateSchema();
+            CheckSchema();
+            InitializeSyncDbSiteUrl();
+            InitializeSyncTables();
+            SaveActivationCode();
+
+            _licenseServer = new LicenseServer();
+            _licenseServer.Start();
+
+            var context = ContextRegistry.GetContext();
+            new ServerPortManager(context.GetObject<IConfigurationManager>(), new PortUtilities()).Config();
+
+            _configurationServer = new ConfigurationServer();
+            _configurationServer.Start();
+            _messageServer = new MessageServer();
+            _messageServer.Start();
+            _appServer = new AppServer();
+            _appServer.Start();
+            _binaryFileServer = new BinaryFileServer();
+            _binaryFileServer.Start();
+            _audioVisualServer = new AudioVisualServer();
+            _audioVisualServer.Start();
+            _emailCaptureServer = new EmailCaptureServer();
+            _emailCaptureServer.Start();
+            _emailGatewayServer = new EmailGatewayServer();
+            _emailGatewayServer.Start();
+            _emailIndexServer = new IndexMaintenanceJob();
+            _emailIndexServer.RunIndexMaintenance();
+            _backupMonitor = new BackupMonitor();
+            _backupMonitor.Start();
+            _webApiServer = new WebApiServer(context.GetObject<IExtendServiceProvider>());
+            _webApiServer.Start();
+
+            _clipadSyncServer = context.GetObject<IClipadSyncService>("clipadSyncService");
+            _documentSyncServer = context.GetObject<IDocumentSyncService>("documentSyncService");
+            _formSyncServer = context.GetObject<IFormSyncService>("formSyncService");
+            _infoFloInvoiceFormSyncServer = context.GetObject<IInfoFloInvoiceFormSyncService>("infoFloInvoiceFormSyncService");
+            _quickBooksSyncMonitor = context.GetObject<IMonitor>("quickBooksSyncMonitor");
+            _wordPressSyncMonitor = context.GetObject<IWordPressSyncService>("wordPressSyncMonitor");
+            _InfoFloInvoiceBackupMonitor = context.GetObject<IMonitor>("infoFloInvoiceBackupMonitor");
+            _monitorEnterprise = context.GetObject<IMonitor>("monitorEnterprise");
+            _monitorPersonal = context.GetObject<IMonitor>("monitorPersonal");
+            _monitorPrime = context.GetObject<IMonitor>("monitorPrime");
+            _monitorUltimate = context.GetObject<IMonitor>("monitorUltimate");
+            _monitorUpgrading = context.GetObject<IMonitor>("monitorUpgrading");
+            foreach (var monitor in new IMonitor[] { _clipadSyncServer, _documentSyncServer, _formSyncServer, _infoFloInvoiceFormSyncServer,
+                         _quickBooksSyncMonitor, _wordPressSyncMonitor, _InfoFloInvoiceBackupMonitor, _monitorEnterprise, _monitorPersonal,
+                         _monitorPrime, _monitorUltimate, _monitorUpgrading }.Concat(context.GetObjects<ISharingMonitor>().Values))
+            {
+                monitor.Start();
+            }
         }
 
         public void Stop()

@@ -5,6 +5,7 @@ using Spring;
 using Spring.Context.Support;
 using PELDEBEX.ServerCluster.Message;
 using PELDEBEX.ServerCluster.Message.Queue;
+using PELDEBEX.ServerCluster.Message.Delegate;
 using PELDEBEX.Utils.Common;
 
 namespace PELDEBEX.ServerCluster.Personal
@@ -77,6 +78,11 @@ namespace PELDEBEX.ServerCluster.Personal
         public void Stop()
         {
             _messageProcessor.Stop();
+        }
+
+        public static void SendMessage(MessageEventArgs message)
+        {
+            ((PELDEBEXMessageServer)ContextRegistry.GetContext().GetObject("MessageProcessor")).SendMessage(message);
         }
     }
 }

@@ -35,7 +35,7 @@ namespace PELDEBEX.ServerCluster.Personal
             if (!Directory.Exists(_appLocation))
                 return null;
 
-            if (!File.Exists(_versionInfoFile))
+            if (!System.IO.File.Exists(_versionInfoFile))
                 return null;
 
             try

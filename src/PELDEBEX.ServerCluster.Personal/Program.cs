@@ -1,0 +1,38 @@
+using System;
+using Microsoft.Extensions.Logging;
+using Mono.Unix;
+using Mono.Unix.Native;
+using PELDEBEX.Utils.Common;
+
+namespace PELDEBEX.ServerCluster.Personal
+{
+    public static class Program
+    {
+        private static readonly ILogger Logger = AppLogger.CreateLogger(typeof(Program));
+
+        /// <summary>
+        /// Starts the servers, and stops them on Ctrl+C or SIGTERM.
+        /// </summary>
+        public static int Main()
+        {
+            var manager = new Manager();
+            try
+            {
+                manager.Start();
+                Logger.LogInformation("Server started");
+            }
+            catch (Exception ex)
+            {
+                Logger.LogCritical(ex, "Server start failed");
+                AppLogger.LoggerFactory.Dispose();
+                return 1;
+            }
+
+            UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
+            manager.Stop();
+            Logger.LogInformation("Server stopped");
+            AppLogger.LoggerFactory.Dispose();
+            return 0;
+        }
+    }
+}
