@@ -15,6 +15,7 @@ namespace PELDEBEX.ServerCluster.Personal
         /// </summary>
         public static int Main()
         {
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => AppLogger.LoggerFactory.Dispose();
             var manager = new Manager();
             try
             {
@@ -24,14 +25,12 @@ namespace PELDEBEX.ServerCluster.Personal
             catch (Exception ex)
             {
                 Logger.LogCritical(ex, "Server start failed");
-                AppLogger.LoggerFactory.Dispose();
                 return 1;
             }
 
             UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
             manager.Stop();
             Logger.LogInformation("Server stopped");
-            AppLogger.LoggerFactory.Dispose();
             return 0;
         }
     }

@@ -95,14 +95,12 @@ namespace PELDEBEX.ServerCluster.Context
     public class PortUtilities : IPortUtilities
     {
         /// <summary>
-        /// The TCP ports that listen or are connected on this machine.
+        /// The TCP ports that listen on this machine (Mono gives every socket as a listener: the state tells).
         /// </summary>
         public IList<int> GetUsedPorts()
         {
-            var properties = IPGlobalProperties.GetIPGlobalProperties();
-            return properties.GetActiveTcpListeners().Select(e => e.Port)
-                .Concat(properties.GetActiveTcpConnections().Select(c => c.LocalEndPoint.Port))
-                .Distinct().ToList();
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Where(c => c.State == TcpState.Listen).Select(c => c.LocalEndPoint.Port).Distinct().ToList();
         }
 
         public int GetAvailableTcpPort(IList<int> usedPorts, IList<int> takenPorts)
