@@ -18,7 +18,6 @@ namespace IdentityServer4.Configuration
 
 namespace IdentityServer4.Models
 {
-    public class PersistedGrant { }
 }
 
 namespace IdentityServer4.Services
@@ -40,12 +39,7 @@ namespace IdentityServer4.Validation
 
 namespace Microsoft.Extensions.DependencyInjection
 {
-    public interface IIdentityServerBuilder
-    {
-        IServiceCollection Services { get; }
-    }
-
-    public class IdentityServerBuilder : IIdentityServerBuilder
+    public class IdentityServerBuilder
     {
         public IdentityServerBuilder(IServiceCollection services) => Services = services;
 
@@ -54,7 +48,7 @@ namespace Microsoft.Extensions.DependencyInjection
 
     public static class IdentityServerServiceCollectionExtensions
     {
-        public static IIdentityServerBuilder AddIdentityServer(this IServiceCollection services, Action<IdentityServerOptions> setupAction)
+        public static IdentityServerBuilder AddIdentityServer(this IServiceCollection services, Action<IdentityServerOptions> setupAction)
         {
             var options = new IdentityServerOptions();
             setupAction(options);
@@ -62,25 +56,25 @@ namespace Microsoft.Extensions.DependencyInjection
             return new IdentityServerBuilder(services);
         }
 
-        public static IIdentityServerBuilder AddSigningCredential(this IIdentityServerBuilder builder, SigningCredentials credentials)
+        public static IdentityServerBuilder AddSigningCredential(this IdentityServerBuilder builder, SigningCredentials credentials)
         {
             builder.Services.AddSingleton(credentials);
             return builder;
         }
 
-        public static IIdentityServerBuilder AddResourceStore<T>(this IIdentityServerBuilder builder) where T : class, IResourceStore
+        public static IdentityServerBuilder AddResourceStore<T>(this IdentityServerBuilder builder) where T : class, IResourceStore
         {
             builder.Services.AddTransient<IResourceStore, T>();
             return builder;
         }
 
-        public static IIdentityServerBuilder AddClientStore<T>(this IIdentityServerBuilder builder) where T : class, IClientStore
+        public static IdentityServerBuilder AddClientStore<T>(this IdentityServerBuilder builder) where T : class, IClientStore
         {
             builder.Services.AddTransient<IClientStore, T>();
             return builder;
         }
 
-        public static IIdentityServerBuilder AddResourceOwnerValidator<T>(this IIdentityServerBuilder builder) where T : class, IResourceOwnerPasswordValidator
+        public static IdentityServerBuilder AddResourceOwnerValidator<T>(this IdentityServerBuilder builder) where T : class, IResourceOwnerPasswordValidator
         {
             builder.Services.AddTransient<IResourceOwnerPasswordValidator, T>();
             return builder;

@@ -21,6 +21,7 @@ namespace PELDEBEX.ServerCluster.Personal.Tests
 
             Assert.False(File.Exists("exit.flag"));
             Assert.Equal(0, Db.Scalar<int>("SELECT COUNT(*) FROM [PELDEBEX.ServerCluster@CFG].[cfg_InstalledSchemaVersion]"));
+            Assert.False(Logged.Has("检查数据库更新发生异常"));
             Assert.True(Logged.Has("QuickBooks tables initialized"));
             Assert.False(Logged.Has("WordPress tables initialized"));
             Assert.False(File.Exists("quickbooks.init") || File.Exists("WordPressInit.init"));

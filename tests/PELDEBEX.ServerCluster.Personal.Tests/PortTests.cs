@@ -62,6 +62,7 @@ namespace PELDEBEX.ServerCluster.Personal.Tests
             Assert.NotEqual(8781, saved.HttpPort);
             Assert.Equal(8781, saved.TcpPort);
             Assert.Contains($"\"PubPort\" : {saved.HttpPort}", File.ReadAllText("DotNetBridge2Server.dll.config"));
+            Assert.True(Logged.Has($"Change \"HttpPort\" to {saved.HttpPort}"));
         }
 
         [Fact]

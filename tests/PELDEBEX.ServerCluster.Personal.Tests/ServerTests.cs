@@ -25,6 +25,22 @@ namespace PELDEBEX.ServerCluster.Personal.Tests
             Assert.True(Logged.Has("MessageProcessor stopped"));
         }
 
+        [Fact]
+        public void The_message_server_fails_without_its_queues()
+        {
+            if (Directory.Exists("Queues"))
+                Directory.Delete("Queues", true);
+            File.WriteAllText("Queues", "");
+            try
+            {
+                Assert.Equal("请确认本机的MSMQ服务已开通", Assert.Throws<ApplicationException>(() => new MessageServer().Start()).Message);
+            }
+            finally
+            {
+                File.Delete("Queues");
+            }
+        }
+
         [Theory]
         [InlineData(null, 2, true)]
         [InlineData(null, 1, false)]
