@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Runtime.Remoting.Channels;
 using System.Threading;
 using IndexMaintenance;
 using PELDEBEX.ServerCluster.Database;
@@ -76,7 +77,15 @@ namespace PELDEBEX.ServerCluster.Personal.Tests
         [Fact]
         public void The_monitor_goes_on_when_the_agent_is_down()
         {
-            RunMonitorOnce(null);
+            ChannelServices.UnregisterChannel(ChannelServices.GetChannel("backup-agent"));
+            try
+            {
+                RunMonitorOnce(Failed(DateTime.Now));
+            }
+            finally
+            {
+                Agent.Publish(15000);
+            }
 
             Assert.True(Logged.Has("Back up monitor job is broken."));
         }
