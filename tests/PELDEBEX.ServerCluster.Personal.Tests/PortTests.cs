@@ -17,6 +17,7 @@ namespace PELDEBEX.ServerCluster.Personal.Tests
         {
             foreach (var file in Files)
                 File.Copy(file, file + ".bak", true);
+            Logged.Clear();
         }
 
         public void Dispose()
@@ -77,7 +78,7 @@ namespace PELDEBEX.ServerCluster.Personal.Tests
         [Fact]
         public void A_held_vda_port_moves_into_the_config_and_the_outbound_file()
         {
-            File.WriteAllText(OutBoundXmlConfig.FileName, "<vda:TcpPort>8783</vda:TcpPort>");
+            File.WriteAllText(OutBoundXmlConfig.FileName, "<vda:TcpPort>18783</vda:TcpPort>");
 
             ConfigWhileHolding(8783);
 

@@ -98,7 +98,7 @@ namespace PELDEBEX.ServerCluster.Personal
                 if (File.Exists(OutBoundXmlConfig.FileName))
                 {
                     string text = File.ReadAllText(OutBoundXmlConfig.FileName);
-                    text = Regex.Replace(text, "((?<=<vda:TcpPort>)(\\d{4})(?=</vda:TcpPort>))", $"{tcpPort}");
+                    text = Regex.Replace(text, "((?<=<vda:TcpPort>)(\\d+)(?=</vda:TcpPort>))", $"{tcpPort}");
                     File.WriteAllText(OutBoundXmlConfig.FileName, text);
                 }
             }

@@ -100,7 +100,8 @@ namespace PELDEBEX.ServerCluster.Personal
                             }
                         }
                     }
-                    _isLoopBreak.WaitOne(_sleepSpan);
+                    if (_isLoopBreak.WaitOne(_sleepSpan))
+                        break;
                 }
                 catch (ThreadAbortException abortException)
                 {
@@ -111,7 +112,8 @@ namespace PELDEBEX.ServerCluster.Personal
                 catch (Exception ex)
                 {
                     logger.LogError(ex, "Back up monitor job is broken.");
-                    _isLoopBreak.WaitOne(_sleepSpan);
+                    if (_isLoopBreak.WaitOne(_sleepSpan))
+                        break;
                 }
             }
         }
