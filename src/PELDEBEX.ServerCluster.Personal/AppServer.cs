@@ -64,7 +64,7 @@ namespace PELDEBEX.ServerCluster.Personal
 
                 try
                 {
-                    SafeCreateMasqQueues();
+                    SafeCreateMsmqQueues();
                 }
                 catch (Exception ex)
                 {
@@ -144,7 +144,7 @@ namespace PELDEBEX.ServerCluster.Personal
                 int.Parse(ConfigurationManager.AppSettings["QueryResultMaxSize"]);
         }
 
-        private static void SafeCreateMasqQueues()
+        private static void SafeCreateMsmqQueues()
         {
             try
             {

@@ -47,8 +47,8 @@ namespace PELDEBEX.ServerCluster.Personal
                 try
                 {
                     string objectUri = @"tcp://localhost/backup";
-                    var bkStatus = (IBackupBiz)Activator.GetObject(typeof(IBackupBiz), objectUri);
-                    var latestStatus = bkStatus.GetBackupStatus();
+                    var backupBiz = (IBackupBiz)Activator.GetObject(typeof(IBackupBiz), objectUri);
+                    var latestStatus = backupBiz.GetBackupStatus();
 
                     if (!latestStatus.IsSuccessful)
                     {
@@ -66,10 +66,10 @@ namespace PELDEBEX.ServerCluster.Personal
 
                     if (System.IO.File.Exists(_backupStatusFile))
                     {
-                        var persisStatus = XmlDataClass.FromXmlFile<Status>(_backupStatusFile);
-                        if (!persisStatus.Notified) //notify admin
+                        var persistedStatus = XmlDataClass.FromXmlFile<Status>(_backupStatusFile);
+                        if (!persistedStatus.Notified) //notify admin
                         {
-                            var backupRecord = new ClientBackupRecord(persisStatus.IsSuccessful, persisStatus.BackupTime);
+                            var backupRecord = new ClientBackupRecord(persistedStatus.IsSuccessful, persistedStatus.BackupTime);
 
                             IList<SessionLong> allSessions;
                             IList<Guid> allAdminIds;
@@ -78,25 +78,25 @@ namespace PELDEBEX.ServerCluster.Personal
                                 allSessions = SessionOps.ReadAll(accessDao);
                                 allAdminIds = UserOps.LoadAllAdminUserIds(accessDao);
                             }
-                            var availableAdmins = new List<Guid>();
+                            var adminSessionIds = new List<Guid>();
 
                             foreach (var session in allSessions)
                             {
                                 if (allAdminIds.Contains(session.UserId))
                                 {
-                                    availableAdmins.Add(session.SessionId);
+                                    adminSessionIds.Add(session.SessionId);
                                 }
                             }
 
-                            foreach (var sid in availableAdmins)
+                            foreach (var sid in adminSessionIds)
                             {
                                 MessageServer.SendMessage(new MessageEventArgs(MessageType.BackupNotify, backupRecord) { SessionId = sid });
                             }
 
-                            if (availableAdmins.Count > 0)
+                            if (adminSessionIds.Count > 0)
                             {
-                                persisStatus.Notified = true;
-                                persisStatus.ToXmlFile(_backupStatusFile);
+                                persistedStatus.Notified = true;
+                                persistedStatus.ToXmlFile(_backupStatusFile);
                             }
                         }
                     }

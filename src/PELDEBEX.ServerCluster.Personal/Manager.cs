@@ -46,7 +46,7 @@ namespace PELDEBEX.ServerCluster.Personal
         private BackupMonitor _backupMonitor;
         private IMonitor _quickBooksSyncMonitor;
         private IWordPressSyncService _wordPressSyncMonitor;
-        private IMonitor _InfoFloInvoiceBackupMonitor;
+        private IMonitor _infoFloInvoiceBackupMonitor;
         private ISMSInitService _smsInitService;
         private IInitializable _dbContextInitializer;
         private IMonitor _monitorEnterprise;
@@ -78,8 +78,8 @@ namespace PELDEBEX.ServerCluster.Personal
             {
                 using (var file = new StreamWriter(ExitFlagFile))
                 {
-                    var width = DateTime.Now;
-                    file.WriteLine("System is exited {0} {1}", width.ToLongDateString(), width.ToLongTimeString());
+                    var now = DateTime.Now;
+                    file.WriteLine("System is exited {0} {1}", now.ToLongDateString(), now.ToLongTimeString());
                 }
             }
             catch (Exception ex)
@@ -178,9 +178,9 @@ namespace PELDEBEX.ServerCluster.Personal
             var file1 = "quickbooks.init";
             if (File.Exists(file1))
             {
-                var fromQuickBooksApi = File.ReadAllText(file1);
+                var initQuickBooks = File.ReadAllText(file1);
                 File.Delete(file1);
-                if (StringUtils.EqualsInvariant(fromQuickBooksApi, "YES"))
+                if (StringUtils.EqualsInvariant(initQuickBooks, "YES"))
                 {
                     try
                     {
@@ -196,9 +196,9 @@ namespace PELDEBEX.ServerCluster.Personal
             var file2 = "WordPressInit.init";
             if (File.Exists(file2))
             {
-                var initWordPressInit = File.ReadAllText(file2);
+                var initWordPress = File.ReadAllText(file2);
                 File.Delete(file2);
-                if (StringUtils.EqualsInvariant(initWordPressInit, "YES"))
+                if (StringUtils.EqualsInvariant(initWordPress, "YES"))
                 {
                     try
                     {
@@ -283,14 +283,14 @@ namespace PELDEBEX.ServerCluster.Personal
             _infoFloInvoiceFormSyncServer = context.GetObject<IInfoFloInvoiceFormSyncService>("infoFloInvoiceFormSyncService");
             _quickBooksSyncMonitor = context.GetObject<IMonitor>("quickBooksSyncMonitor");
             _wordPressSyncMonitor = context.GetObject<IWordPressSyncService>("wordPressSyncMonitor");
-            _InfoFloInvoiceBackupMonitor = context.GetObject<IMonitor>("infoFloInvoiceBackupMonitor");
+            _infoFloInvoiceBackupMonitor = context.GetObject<IMonitor>("infoFloInvoiceBackupMonitor");
             _monitorEnterprise = context.GetObject<IMonitor>("monitorEnterprise");
             _monitorPersonal = context.GetObject<IMonitor>("monitorPersonal");
             _monitorPrime = context.GetObject<IMonitor>("monitorPrime");
             _monitorUltimate = context.GetObject<IMonitor>("monitorUltimate");
             _monitorUpgrading = context.GetObject<IMonitor>("monitorUpgrading");
             foreach (var monitor in new IMonitor[] { _clipadSyncServer, _documentSyncServer, _formSyncServer, _infoFloInvoiceFormSyncServer,
-                         _quickBooksSyncMonitor, _wordPressSyncMonitor, _InfoFloInvoiceBackupMonitor, _monitorEnterprise, _monitorPersonal,
+                         _quickBooksSyncMonitor, _wordPressSyncMonitor, _infoFloInvoiceBackupMonitor, _monitorEnterprise, _monitorPersonal,
                          _monitorPrime, _monitorUltimate, _monitorUpgrading }.Concat(context.GetObjects<ISharingMonitor>().Values))
             {
                 monitor.Start();
@@ -318,7 +318,7 @@ namespace PELDEBEX.ServerCluster.Personal
                 _backupMonitor?.Stop();
                 _quickBooksSyncMonitor?.Stop();
                 _wordPressSyncMonitor?.Stop();
-                _InfoFloInvoiceBackupMonitor?.Stop();
+                _infoFloInvoiceBackupMonitor?.Stop();
                 _monitorEnterprise?.Stop();
                 _monitorPersonal?.Stop();
                 _monitorPrime?.Stop();
