@@ -100,7 +100,7 @@ namespace PELDEBEX.ServerCluster.Personal
             catch (Exception ex)
             {
                 logger.LogError(ex, "Starting ApplicationServer failed.");
-                throw ;
+                throw;
             }
         }
 

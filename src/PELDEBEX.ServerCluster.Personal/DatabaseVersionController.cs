@@ -25,7 +25,7 @@ namespace PELDEBEX.ServerCluster.Personal
             }
             catch (Exception ex)
             {
-                logger.LogError(ex, $"Failed to get the database version");
+                logger.LogError(ex, "Failed to get the database version");
                 throw new ApplicationException("Cannot get database version.");
             }
         }

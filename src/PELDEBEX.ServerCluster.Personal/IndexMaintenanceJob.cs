@@ -20,7 +20,7 @@ namespace IndexMaintenance
                     indexBuilder.Optimize();
                 }
                 indexBuilder.Start();
-                System.Runtime.Remoting.RemotingServices.Marshal((MarshalByRefObject)context.GetObject<PELDEBEX.ServerCluster.Index.SearchService>(), "OutlookMailQueryService", typeof (PELDEBEX.ServerCluster.Search.ISearchService));
+                System.Runtime.Remoting.RemotingServices.Marshal(context.GetObject<PELDEBEX.ServerCluster.Index.SearchService>(), "OutlookMailQueryService", typeof(PELDEBEX.ServerCluster.Search.ISearchService));
             }
             catch (Exception ex)
             {

@@ -325,7 +325,7 @@ namespace PELDEBEX.ServerCluster.Personal
                 _monitorUltimate?.Stop();
                 _monitorUpgrading?.Stop();
 
-                foreach (var sharingMonitor in Spring.Context.Support.ContextRegistry.GetContext().GetObjects<ISharingMonitor>().Values)
+                foreach (var sharingMonitor in ContextRegistry.GetContext().GetObjects<ISharingMonitor>().Values)
                 {
                     sharingMonitor.Stop();
                 }

@@ -58,7 +58,7 @@ namespace PELDEBEX.ServerCluster.Personal
                 Logger.LogInformation("Change \"HttpPort\" to {0} in ApplicationServerDB", httpPort);
             }
 
-            File.WriteAllText(@"DotNetBridge2Server.dll.config", $"{{ \"Port\": {tcpPort}{System.Environment.NewLine},\"PubPort\" : {httpPort} }}");
+            File.WriteAllText(@"DotNetBridge2Server.dll.config", $"{{ \"Port\": {tcpPort}{Environment.NewLine},\"PubPort\" : {httpPort} }}");
 
              changed = false;
             tcpPort = _cfm.AudioVisualServerDB.Config.TcpPort;

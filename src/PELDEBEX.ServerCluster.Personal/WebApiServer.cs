@@ -14,7 +14,7 @@ namespace PELDEBEX.ServerCluster.Personal
         {
             var cfm = serviceProvider.GetService<IConfigurationManager>();
 
-            _webApp = new Utils.WebApi.WebApp(serviceProvider, $"http://*:{cfm.ApplicationServerDB.Config.HttpPort}");
+            _webApp = new WebApp(serviceProvider, $"http://*:{cfm.ApplicationServerDB.Config.HttpPort}");
         }
 
         public void Start()
