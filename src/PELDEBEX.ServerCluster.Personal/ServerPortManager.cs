@@ -32,7 +32,7 @@ namespace PELDEBEX.ServerCluster.Personal
             var portList = _portUtilities.GetUsedPorts();
             var portSet = new List<int>();
 
-            if (portList.Contains(httpPort) || portSet.Contains(tcpPort))
+            if (portList.Contains(httpPort) || portSet.Contains(httpPort))
             {
                 httpPort = _portUtilities.GetAvailableTcpPort(portList, portSet);
                 _cfm.ApplicationServerDB.Config.HttpPort = httpPort;
