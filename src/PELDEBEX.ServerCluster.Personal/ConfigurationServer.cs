@@ -14,16 +14,16 @@ namespace PELDEBEX.ServerCluster.Personal
 
         public void Start()
         {
-           try
-          {
-              var configPortValue = Convert.ToInt32(ConfigurationManager.AppSettings["ConfigurationTcpPort"]);
-              EncryptedServerChannel.RegisterEncryptedTcpChannel("Configuration", configPortValue);
-          }
-          catch (Exception ex)
-          {
-              logger.LogError(ex,"Cannot start configuration server, check [ConfigurationTcpPort] in AppSetting \" + \"of config file( PELDEBEX.ServerCluster.Personal.config).");
-              throw new ApplicationException("Cannot start configuration server, check [ConfigurationTcpPort] in AppSetting \" + \"of config file( PELDEBEX.ServerCluster.Personal.config).",ex);
-          }
+            try
+            {
+                var configPortValue = Convert.ToInt32(ConfigurationManager.AppSettings["ConfigurationTcpPort"]);
+                EncryptedServerChannel.RegisterEncryptedTcpChannel("Configuration", configPortValue);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex,"Cannot start configuration server, check [ConfigurationTcpPort] in AppSetting \" + \"of config file( PELDEBEX.ServerCluster.Personal.config).");
+                throw new ApplicationException("Cannot start configuration server, check [ConfigurationTcpPort] in AppSetting \" + \"of config file( PELDEBEX.ServerCluster.Personal.config).",ex);
+            }
         }
 
         public void Stop()

@@ -10,7 +10,7 @@ namespace PELDEBEX.ServerCluster.Personal
 {
     public class EmailCaptureServer
     {
-        private static readonly ILogger logger =AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
+        private static readonly ILogger logger = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
         public void Start()
         {
             var context = ContextRegistry.GetContext();

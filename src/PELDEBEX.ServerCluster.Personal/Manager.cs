@@ -115,7 +115,7 @@ namespace PELDEBEX.ServerCluster.Personal
 
             if (DateTime.Now.Hour >= 2 && DateTime.Now.Hour <= 4)
             {
-                    var optimizer = new Update(new DBAccess(false), dataFactory);
+                var optimizer = new Update(new DBAccess(false), dataFactory);
                 Logger.LogDebug("optimize Database ...");
                 optimizer.OptimizeDatabase();
                 Logger.LogDebug("optimize Database - done");

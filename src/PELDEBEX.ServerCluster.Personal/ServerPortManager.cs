@@ -60,7 +60,7 @@ namespace PELDEBEX.ServerCluster.Personal
 
             File.WriteAllText(@"DotNetBridge2Server.dll.config", $"{{ \"Port\": {tcpPort}{Environment.NewLine},\"PubPort\" : {httpPort} }}");
 
-             changed = false;
+            changed = false;
             tcpPort = _cfm.AudioVisualServerDB.Config.TcpPort;
 
             if (portList.Contains(tcpPort) || portSet.Contains(tcpPort))
